@@ -47,6 +47,8 @@ namespace PlayerRadio
         internal static ConfigEntry<bool> ShowHud, ShowKeyHints;
         internal static ConfigEntry<bool> ShowNearbyRadios;
         internal static ConfigEntry<bool> MarkSourcePlayerName;
+        internal static ConfigEntry<bool> PauseMenuPage, DumpPauseMenu;
+        internal static ConfigEntry<string> PauseMenuButtonPosition;
         internal static ConfigEntry<bool> VerboseLogging;
 
         private Harmony _harmony;
@@ -175,8 +177,14 @@ namespace PlayerRadio
                 "List other players' radios playing near you (owner, title, distance) in the overlay.");
             MarkSourcePlayerName = Config.Bind("UI", "MarkRadioCarrierName", true,
                 "Append [Radio] to the name shown when looking at a player whose radio is playing.");
+            PauseMenuPage = Config.Bind("UI", "PauseMenuPage", true,
+                "Add a RADIO button and page to the pause menu.");
+            PauseMenuButtonPosition = Config.Bind("UI", "PauseMenuButtonPosition", "",
+                "Position \"x,y\" of the RADIO button in the pause menu. Empty = one step below the menu's last button.");
             VerboseLogging = Config.Bind("Debug", "VerboseLogging", false,
                 "Log every state change, transfer step and drift correction.");
+            DumpPauseMenu = Config.Bind("Debug", "DumpPauseMenuHierarchy", false,
+                "Log the pause menu's object hierarchy once when the RADIO button is added.");
 
             // Defaults to 1, so a config file written before this setting existed is treated as
             // version 1 and upgraded.

@@ -23,6 +23,13 @@ public static class RadioActions
         }
     }
 
+    // The pause page's buttons run the same session logic as the hotkeys.
+    public static void PlayPause() => RadioSession.Instance?.PlayPause();
+    public static void Next() => RadioSession.Instance?.Step(+1);
+    public static void Previous() => RadioSession.Instance?.Step(-1);
+    public static void ToggleOthersMuted() => RadioSession.Instance?.ToggleOthersMuted();
+    public static void PlayTrack(TrackMeta track) => RadioSession.Instance?.PlayTrack(track);
+
     static float _lastOpen = -10f;
 
     /// <summary>

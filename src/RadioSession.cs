@@ -395,7 +395,7 @@ public sealed class RadioSession : MonoBehaviourPunCallbacks, IOnEventCallback
         }
     }
 
-    private void PlayPause()
+    internal void PlayPause()
     {
         double now = Now;
         var s = Mine.State.Clone();
@@ -427,7 +427,7 @@ public sealed class RadioSession : MonoBehaviourPunCallbacks, IOnEventCallback
         ShowToast("Your radio: playing (everyone near you hears it)", 3f);
     }
 
-    private void Step(int dir)
+    internal void Step(int dir)
     {
         if (MyTracks.Count == 0)
         {
@@ -447,6 +447,15 @@ public sealed class RadioSession : MonoBehaviourPunCallbacks, IOnEventCallback
         s.Next = null;
         s.AnchorPos = 0; s.AnchorTime = now;
         Commit(s, dir > 0 ? "next" : "previous");
+    }
+
+    /// <summary>Plays the given song of my playlist from its start.</summary>
+    internal void PlayTrack(TrackMeta track)
+    {
+        var s = Mine.State.Clone();
+        s.Current = track; s.Next = null; s.Playing = true;
+        s.AnchorPos = 0; s.AnchorTime = Now;
+        Commit(s, "picked");
     }
 
     private void OwnerTick()
@@ -765,14 +774,16 @@ public sealed class RadioSession : MonoBehaviourPunCallbacks, IOnEventCallback
         if (KeyPlayPause.Pressed()) PlayPause();
         if (KeySkip.Pressed()) Step(+1);
         if (KeyPrevious.Pressed()) Step(-1);
-        if (KeyMuteOthers.Pressed())
-        {
-            OthersMuted = !OthersMuted;
-            Plugin.Log.LogInfo($"Other players' radios {(OthersMuted ? "muted" : "unmuted")} (local only).");
-            ShowToast(OthersMuted ? "Other radios muted (only for you)" : "Other radios unmuted", 3f);
-        }
+        if (KeyMuteOthers.Pressed()) ToggleOthersMuted();
         if (KeyVolDown.Pressed()) ChangeVolume(-Plugin.VolumeStep.Value);
         if (KeyVolUp.Pressed()) ChangeVolume(Plugin.VolumeStep.Value);
+    }
+
+    internal void ToggleOthersMuted()
+    {
+        OthersMuted = !OthersMuted;
+        Plugin.Log.LogInfo($"Other players' radios {(OthersMuted ? "muted" : "unmuted")} (local only).");
+        ShowToast(OthersMuted ? "Other radios muted (only for you)" : "Other radios unmuted", 3f);
     }
 
     private void ChangeVolume(float delta)
