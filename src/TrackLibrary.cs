@@ -384,6 +384,7 @@ namespace PlayerRadio
                 {
                     Plugin.Log.LogWarning("Can't decode '" + Path.GetFileName(t.Path) + "': " + err
                                           + ". It will be ignored.");
+                    _byHex.Remove(t.Meta.Hex);
                 }
             }
 
