@@ -36,10 +36,11 @@ static class Program
         if (data == null) { Console.Error.WriteLine("usage: --data DIR [--name NICK] [--room ROOM --relay PORT] [--no-mod]"); return 2; }
 
         Paths.SetGameRoot(data);
-        World.Start(nick, relay);
+        World.Start(nick);
+        Net.Start(nick, relay);
         if (mod) BepInEx.Bootstrap.Chainloader.Start(AppContext.BaseDirectory);
         SceneManager.LoadScene(World.FirstLevel);
-        if (room != null) World.Join(room);
+        if (room != null) Net.Join(room);
 
         new Thread(() =>
         {
@@ -92,6 +93,8 @@ static class Program
             case "scene": SceneManager.LoadScene(w[1]); break;
             case "move": World.Move(new Vector3(F(w[1]), F(w[2]), F(w[3]))); break;
             case "audio": World.PrintAudio(); break;
+            case "pause": case "back": case "click": case "slider": case "page": Menu.Run(w); break;
+            case "join": case "leave": case "offline": case "die": case "zombify": case "revive": case "look": case "cinematic": Net.Run(w); break;
             default: Console.WriteLine("unknown command: " + string.Join(" ", w)); break;
         }
     }

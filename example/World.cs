@@ -12,9 +12,9 @@ static class World
 {
     public const string FirstLevel = "Level";
     static string _nick;
-    static Character _local;
+    public static Character Local { get; private set; }
 
-    public static void Start(string nick, int relay)
+    public static void Start(string nick)
     {
         _nick = nick;
         InputSystem.AddDevice<Keyboard>();
@@ -66,10 +66,11 @@ static class World
         amb.mainMusic = Source(amb.gameObject, "MainMusic", theme, music);
         Source(amb.gameObject, "AmbienceLoop", Tone("wind_loop", 90f, 0.3f, 5f), music);
 
+        Menu.Build();
         if (scene == "Title") return;
-        _local = Spawn(_nick, true, Vector3.zero);
+        Local = Spawn(_nick, true, Vector3.zero);
         var cam = new GameObject("MainCamera");
-        cam.transform.SetParent(_local.transform, false);
+        cam.transform.SetParent(Local.transform, false);
         cam.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         cam.AddComponent<AudioListener>();
     }
@@ -112,7 +113,7 @@ static class World
         return c;
     }
 
-    public static void Move(Vector3 to) { if (_local != null) _local.transform.position = to; }
+    public static void Move(Vector3 to) { if (Local != null) Local.transform.position = to; }
 
     public static void PrintAudio()
     {
@@ -124,6 +125,4 @@ static class World
                 s.outputAudioMixerGroup != null ? s.outputAudioMixerGroup.name : "(none)", s.outputLevel));
         Console.WriteLine("--- end ---");
     }
-
-    public static void Join(string room) => Net.Join(room);
 }
