@@ -34,11 +34,12 @@ namespace PlayerRadio.Tests
             return Path.Combine(root.FullName, "example", "bin", config, "net10.0", "Example.dll");
         }
 
-        public Host(string data = null, string args = "")
+        public Host(string data = null, string args = "", string env = null)
         {
             Data = data ?? NewDataDir();
             var psi = new ProcessStartInfo("dotnet", "\"" + ExampleDll() + "\" --data \"" + Data + "\" " + args)
             { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            if (env != null) psi.Environment[env.Split('=')[0]] = env.Split('=')[1];
             _p = Process.Start(psi);
             _p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_out) _out.AppendLine(e.Data); };
             _p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_out) _out.AppendLine("stderr: " + e.Data); };
