@@ -64,7 +64,7 @@ static class World
         var theme = Tone("climb_music_beach", 220f, 0.5f, 8f);
         amb.climbStingerBeach = theme;
         amb.mainMusic = Source(amb.gameObject, "MainMusic", theme, music);
-        Source(amb.gameObject, "AmbienceLoop", Tone("wind_loop", 90f, 0.3f, 5f), music);
+        Source(amb.gameObject, "AmbienceLoop", Tone("Au_Wind_Loop", 90f, 0.3f, 5f), music);
 
         Menu.Build();
         if (scene == "Title") return;
