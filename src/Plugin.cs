@@ -71,6 +71,7 @@ namespace PlayerRadio
             ApplyPatch(typeof(Patch_CharacterDie));
             ApplyPatch(typeof(Patch_CharacterZombify));
             ApplyPatch(typeof(Patch_CharacterInteractibleName));
+            ApplyPatch(typeof(Patch_PauseMenuMainPage));
 
             // A hidden DontDestroyOnLoad host keeps the mod's components alive across scene loads.
             _host = new GameObject("PlayerRadio");

@@ -12,7 +12,7 @@ namespace PlayerRadio.Tests
             var data = Host.NewDataDir();
             var output = Host.Once(data, "wait 2", "quit");
             Assert.Contains("Player Radio 0.2.1 by Talrivio loading", output);
-            foreach (var patch in new[] { "Patch_CharacterAwake", "Patch_CharacterDie", "Patch_CharacterZombify", "Patch_CharacterInteractibleName" })
+            foreach (var patch in new[] { "Patch_CharacterAwake", "Patch_CharacterDie", "Patch_CharacterZombify", "Patch_CharacterInteractibleName", "Patch_PauseMenuMainPage" })
                 Assert.Contains("Harmony patch applied: " + patch, output);
             Assert.Contains("Player Radio loaded. Music folder: " + Path.Combine(Path.GetFullPath(data), "BepInEx", "config", "PlayerRadio", "Music"), output);
             var cfg = File.ReadAllText(Path.Combine(data, "BepInEx", "config", "com.talrivio.playerradio.cfg"));
