@@ -319,12 +319,12 @@ public sealed class RadioSession : MonoBehaviourPunCallbacks, IOnEventCallback
         }
     }
 
-    private void RemoveRadio(int actor, string why)
+    private void RemoveRadio(int actor, string why, string name = null)
     {
         if (!_others.TryGetValue(actor, out var r)) return;
         r.Dispose();
         _others.Remove(actor);
-        Plugin.Log.LogInfo($"Removed {PlayerName(actor)}'s radio ({why}).");
+        Plugin.Log.LogInfo($"Removed {name ?? PlayerName(actor)}'s radio ({why}).");
     }
 
     // ------------------------------------------------------------------ tracks, commands, ownership
@@ -827,7 +827,7 @@ public sealed class RadioSession : MonoBehaviourPunCallbacks, IOnEventCallback
     {
         int actor = otherPlayer.ActorNumber;
         Plugin.Log.LogInfo($"Player left: {otherPlayer.NickName} (actor {actor}).");
-        RemoveRadio(actor, "left");
+        RemoveRadio(actor, "left", otherPlayer.NickName);
         // Haves and transfers for the leaving actor are cleared, and the download check reruns to
         // pick other holders.
         _haves.Remove(actor);
