@@ -52,8 +52,12 @@ namespace PlayerRadio.Tests
         [Fact]
         public void EmptyFolderBlockedInputAndARemovedFile()
         {
-            var empty = Host.Once(Host.NewDataDir(), "wait 1", "press f5", "wait 0.2", "hud", "quit");
-            Assert.Contains("No songs yet - press [F4] to open your Music folder", Host.Block(empty, "hud"));
+            // The pause menu blocks the radio keys, not the folder key.
+            var empty = Host.Once(Host.NewDataDir(), "wait 1", "pause", "wait 0.2", "press f5", "press f4", "wait 0.2", "hud",
+                "back", "wait 0.2", "press f5", "wait 0.2", "hud", "quit");
+            Assert.Contains("Opened Music folder", Host.Block(empty, "hud", 0));
+            Assert.DoesNotContain("No songs yet", Host.Block(empty, "hud", 0));
+            Assert.Contains("No songs yet - press [F4] to open your Music folder", Host.Block(empty, "hud", 1));
 
             // B's file goes away while A plays: B cannot be produced and is skipped.
             var data = ThreeSongs(bSeconds: 30f);

@@ -67,6 +67,43 @@ namespace PlayerRadio.Tests
             Assert.Equal(_p.Session.MyTracks[0].Hex, mine.State.CurrentHex);
             Assert.Equal(0f, mine.State.AnchorPos);
         }
+
+        [Fact]
+        public void MusicFadesOutAlongASmoothstep()
+        {
+            GameMusicDucker.Instance.RestoreAll(null);
+            _p.Session.PlayTrack(_p.Session.MyTracks[0]);
+            var gains = new System.Collections.Generic.List<float>();
+            for (int i = 0; i < 300 && gains.Count < 2; i++)
+            {
+                Engine.Frame(0.1f);   // each frame moves the fade by 0.1 s of its 1.5 s
+                if (GameMusicDucker.SharedGain < 1f) gains.Add(GameMusicDucker.SharedGain);
+                Thread.Sleep(5);
+            }
+            float Smooth(float p) => p * p * (3 - 2 * p);
+            Assert.Equal(1f - Smooth(1f / 15), gains[0], 4);
+            Assert.Equal(1f - Smooth(2f / 15), gains[1], 4);
+        }
+
+        [Fact]
+        public void DuckFilterRampsAcrossABufferAndPassesThroughAtUnity()
+        {
+            var filter = new GameObject("music").AddComponent<MusicDuckFilter>();
+            var read = typeof(MusicDuckFilter).GetMethod("OnAudioFilterRead", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            float[] Buffer(float gain, bool active)
+            {
+                GameMusicDucker.SharedGain = gain;
+                filter.Active = active;
+                var data = new float[] { 1, 1, 1, 1, 1, 1, 1, 1 };
+                read.Invoke(filter, new object[] { data, 2 });
+                return data;
+            }
+            Assert.Equal(new[] { .875f, .875f, .75f, .75f, .625f, .625f, .5f, .5f }, Buffer(0.5f, true));
+            Assert.Equal(new[] { .5f, .5f, .5f, .5f, .5f, .5f, .5f, .5f }, Buffer(0.5f, true));
+            Assert.Equal(new[] { .625f, .625f, .75f, .75f, .875f, .875f, 1f, 1f }, Buffer(0.5f, false));
+            Assert.Equal(new[] { 1f, 1f, 1f, 1f, 1f, 1f, 1f, 1f }, Buffer(0.2f, false));
+            UnityEngine.Object.DestroyImmediate(filter.gameObject);
+        }
     }
 
     /// <summary>The radio state's wire format and the small helpers it rests on.</summary>
