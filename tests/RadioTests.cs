@@ -76,12 +76,12 @@ namespace PlayerRadio.Tests
             Config(data, "[Audio]\nVolumeStep = 0.2\n");
             var output = Host.Once(data, "wait 2", "press f5", "wait 0.5",
                 "press f9", "wait 0.2", "hud", "audio",
-                "press f10", "press f10", "wait 0.2", "hud",
+                "press f10", "press f10", "press f10", "wait 0.2", "hud",
                 "press f9", "press f9", "press f9", "press f9", "press f9", "press f9", "wait 0.2", "hud",
                 "press f8", "wait 0.2", "hud", "press f8", "wait 0.2", "hud", "quit");
             Assert.Contains("Your radio volume 50% (as you hear it)", Host.Block(output, "hud", 0));
             Assert.Matches(@"MyRadio: .* volume 0\.50 ", Host.Block(output, "audio", 0));
-            Assert.Contains("Your radio volume 90% (as you hear it)", Host.Block(output, "hud", 1));
+            Assert.Contains("Your radio volume 100% (as you hear it)", Host.Block(output, "hud", 1));
             Assert.Contains("Your radio volume 0% (as you hear it)", Host.Block(output, "hud", 2));
             Assert.Contains("Vol mine 0% / others muted", Host.Block(output, "hud", 3));
             Assert.Contains("Other radios muted (only for you)", Host.Block(output, "hud", 3));
