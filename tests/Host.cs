@@ -87,6 +87,45 @@ namespace PlayerRadio.Tests
             return body.Substring(0, body.IndexOf("--- end ---", StringComparison.Ordinal));
         }
 
+        public static int FreePort()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        /// <summary>A player in room R on the relay at <paramref name="port"/>; a modded one has joined and read its songs.</summary>
+        public static Host Join(string name, int port, string data, string extra = "")
+        {
+            var h = new Host(data, "--name " + name + " --room R --relay " + port + " " + extra);
+            if (extra != "--no-mod") { h.WaitFor("Joined room 'R'", 30); h.WaitFor("My playlist:", 30); }
+            return h;
+        }
+
+        /// <summary>The block printed by cmd (`hud`, `audio`) sent at output offset from.</summary>
+        public string Printed(string cmd, int from)
+        {
+            WaitFor("--- end ---", 10, WaitFor("--- " + cmd + " ---", 10, from));
+            return Block(Output.Substring(from), cmd, 0);
+        }
+
+        /// <summary>Sends cmd until the block it prints satisfies ok (for about 10 s); returns that block.</summary>
+        public string Until(string cmd, Func<string, bool> ok)
+        {
+            var until = DateTime.UtcNow.AddSeconds(10);
+            while (true)
+            {
+                int from = Output.Length;
+                Send(cmd);
+                var block = Printed(cmd, from);
+                if (ok(block)) return block;
+                if (DateTime.UtcNow > until) throw new Xunit.Sdk.XunitException(cmd + " never matched:\n" + block);
+                Thread.Sleep(250);
+            }
+        }
+
         public void Dispose() { try { if (!_p.HasExited) _p.Kill(true); } catch { } }
 
         /// <summary>A mono 16-bit WAV tone of the given length.</summary>

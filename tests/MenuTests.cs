@@ -33,9 +33,7 @@ namespace PlayerRadio.Tests
         {
             int mark = host.Output.Length;
             host.Send(commands.Append(block).ToArray());
-            int at = host.WaitFor("--- " + block + " ---", 20, mark);
-            host.WaitFor("--- end ---", 20, at);
-            return Host.Block(host.Output.Substring(at), block).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            return host.Printed(block, mark).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         static string[] Page(Host host, params string[] commands) => Lines(host, "page", commands);

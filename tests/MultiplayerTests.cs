@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -21,15 +19,6 @@ namespace PlayerRadio.Tests
         static readonly string NL = Environment.NewLine;
         const string Verbose = "[Debug]\nVerboseLogging = true\n";
 
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         /// <summary>A game folder with song X (the same bytes for everyone) and this config.</summary>
         static string Data(string cfg = "")
         {
@@ -41,44 +30,15 @@ namespace PlayerRadio.Tests
             return data;
         }
 
-        static Host Player(string name, int port, string data, string extra = "")
-        {
-            var h = new Host(data, "--name " + name + " --room R --relay " + port + " " + extra);
-            if (extra != "--no-mod") { h.WaitFor("Joined room 'R'", 30); h.WaitFor("My playlist:", 30); }
-            return h;
-        }
-
-        /// <summary>The block printed by cmd (`hud`, `audio`) sent at output offset from.</summary>
-        static string Printed(Host h, string cmd, int from)
-        {
-            h.WaitFor("--- end ---", 10, h.WaitFor("--- " + cmd + " ---", 10, from));
-            return Host.Block(h.Output.Substring(from), cmd, 0);
-        }
-
-        /// <summary>Sends cmd until the block it prints satisfies ok; returns that block.</summary>
-        static string Until(Host h, string cmd, Func<string, bool> ok)
-        {
-            var until = DateTime.UtcNow.AddSeconds(10);
-            while (true)
-            {
-                int from = h.Output.Length;
-                h.Send(cmd);
-                var block = Printed(h, cmd, from);
-                if (ok(block)) return block;
-                if (DateTime.UtcNow > until) throw new Xunit.Sdk.XunitException(cmd + " never matched:\n" + block);
-                Thread.Sleep(250);
-            }
-        }
-
         static float RadioTime(string audio, string source)
             => float.Parse(Regex.Match(audio, source + @": clip 'PlayerRadio:X\.wav' time ([0-9.]+)").Groups[1].Value, CultureInfo.InvariantCulture);
 
         [Fact]
         public void J10_RadiosFollowThePlayersInTheRoom()
         {
-            int port = FreePort();
-            using var alice = Player("Alice", port, Data());
-            using var bob = Player("Bob", port, Data());
+            int port = Host.FreePort();
+            using var alice = Host.Join("Alice", port, Data());
+            using var bob = Host.Join("Bob", port, Data());
             alice.Send("press f5");
             bob.WaitFor("Alice's radio -> 'X' (have it).");
             bob.WaitFor("Alice's radio playing (rev ");
@@ -86,21 +46,21 @@ namespace PlayerRadio.Tests
             Thread.Sleep(1000);
             int a0 = alice.Output.Length, b0 = bob.Output.Length;
             alice.Send("audio"); bob.Send("audio");
-            float mine = RadioTime(Printed(alice, "audio", a0), "MyRadio");
-            float heard = RadioTime(Printed(bob, "audio", b0), "Radio\\.1");
+            float mine = RadioTime(alice.Printed("audio", a0), "MyRadio");
+            float heard = RadioTime(bob.Printed("audio", b0), "Radio\\.1");
             Assert.True(Math.Abs(mine - heard) < 0.3f, "Alice at " + mine + ", Bob hears " + heard);
-            Assert.Contains("online (1 other radio)", Until(bob, "hud", b => true));
+            Assert.Contains("online (1 other radio)", bob.Until("hud", b => true));
 
             alice.Send("press f5");
             bob.WaitFor("Alice's radio paused (rev ");
             alice.Send("press f5");
             int mark = bob.Output.Length;
-            using var carol = Player("Carol", port, Data(), "--no-mod");
+            using var carol = Host.Join("Carol", port, Data(), "--no-mod");
             bob.WaitFor("Player joined: Carol (actor 3, has Player Radio: False).", 30, mark);
             alice.Send("leave");
             bob.WaitFor("Player left: Alice (actor 1).", 10, mark);
             bob.WaitFor("Removed Alice's radio (left).", 10, mark);
-            Assert.Contains("online (no other radios)", Until(bob, "hud", b => b.Contains("online (no")));
+            Assert.Contains("online (no other radios)", bob.Until("hud", b => b.Contains("online (no")));
             Assert.DoesNotContain("Carol's radio", bob.Output);
 
             // Alice's radio keeps playing through leaving, joining another room and going offline.
@@ -109,66 +69,66 @@ namespace PlayerRadio.Tests
             alice.WaitFor("Joined room 'R2'", 10, mark);
             alice.Send("offline");
             alice.WaitFor("Radio context room:R2 -> offline.", 10, mark);
-            Assert.Contains("PlayerRadio.MyRadio: clip 'PlayerRadio:X.wav'", Until(alice, "audio", a => true));
+            Assert.Contains("PlayerRadio.MyRadio: clip 'PlayerRadio:X.wav'", alice.Until("audio", a => true));
             Assert.DoesNotContain("My radio paused", alice.Output.Substring(mark));
         }
 
         [Fact]
         public void J11_RadiosSoundFromTheirOwnersIn3D()
         {
-            int port = FreePort();
-            using var alice = Player("Alice", port, Data());
-            using var bob = Player("Bob", port, Data("[Audio]\nMixerGroup = Nothing\n"));
+            int port = Host.FreePort();
+            using var alice = Host.Join("Alice", port, Data());
+            using var bob = Host.Join("Bob", port, Data("[Audio]\nMixerGroup = Nothing\n"));
             alice.Send("press f5", "move 10 0 0");
             bob.WaitFor("[Alice's radio] loaded 'X.wav'");
-            Until(bob, "hud", b => b.Contains("Alice: X (10 m)"));
-            var heard = Until(bob, "audio", a => a.Contains("PlayerRadio.Radio.1:"));
+            bob.Until("hud", b => b.Contains("Alice: X (10 m)"));
+            var heard = bob.Until("audio", a => a.Contains("PlayerRadio.Radio.1:"));
             Assert.Matches(@"PlayerRadio\.Radio\.1: clip 'PlayerRadio:X\.wav' time [0-9.]+ volume 0\.70 spatialBlend 1\.00 min 3\.0 max 60\.0 group SFX", heard);
-            Assert.Matches(@"PlayerRadio\.MyRadio: .* spatialBlend 1\.00 min 3\.0 max 60\.0 group Music", Until(alice, "audio", a => true));
+            Assert.Matches(@"PlayerRadio\.MyRadio: .* spatialBlend 1\.00 min 3\.0 max 60\.0 group Music", alice.Until("audio", a => true));
             bob.Send("cinematic on");
-            Until(bob, "audio", a => a.Contains("PlayerRadio.Radio.1: clip 'PlayerRadio:X.wav'") && a.Contains("volume 0.14 spatialBlend 1.00"));
+            bob.Until("audio", a => a.Contains("PlayerRadio.Radio.1: clip 'PlayerRadio:X.wav'") && a.Contains("volume 0.14 spatialBlend 1.00"));
             alice.Send("move 100 0 0");
-            Until(bob, "hud", b => !b.Contains("Alice:"));
+            bob.Until("hud", b => !b.Contains("Alice:"));
             // No body (the main menu): Alice hears her own radio 2D at 60%.
             alice.Send("scene Title");
-            Until(alice, "audio", a => Regex.IsMatch(a, @"MyRadio: .* volume 0\.42 spatialBlend 0\.00"));
+            alice.Until("audio", a => Regex.IsMatch(a, @"MyRadio: .* volume 0\.42 spatialBlend 0\.00"));
         }
 
         [Fact]
         public void J12_RadioStaysWhereItsOwnerFell()
         {
-            int port = FreePort();
-            using var alice = Player("Alice", port, Data());
-            using var bob = Player("Bob", port, Data());
+            int port = Host.FreePort();
+            using var alice = Host.Join("Alice", port, Data());
+            using var bob = Host.Join("Bob", port, Data());
             alice.Send("press f5", "move 10 0 0");
-            Until(bob, "hud", b => b.Contains("Alice: X (10 m)"));
+            bob.Until("hud", b => b.Contains("Alice: X (10 m)"));
             foreach (var death in new[] { "die", "zombify" })
             {
                 int a0 = alice.Output.Length, b0 = bob.Output.Length;
                 alice.Send(death);
                 alice.WaitFor("You died; your radio keeps playing at (10.00, 1.20, 0.00) until revived.", 10, a0);
                 bob.WaitFor("Alice died; their radio keeps playing at (10.00, 1.20, 0.00) until revived.", 10, b0);
-                Assert.Contains("where you fell", Until(alice, "hud", b => true));
+                Assert.Contains("where you fell", alice.Until("hud", b => true));
                 alice.Send("move 50 0 0");
                 Thread.Sleep(800);
-                Assert.Contains("Alice: X (10 m)", Until(bob, "hud", b => true));
+                Assert.Contains("Alice: X (10 m)", bob.Until("hud", b => true));
                 alice.Send("revive");
                 bob.WaitFor("Alice is back up: radio reattached.", 10, b0);
-                Until(bob, "hud", b => b.Contains("Alice: X (10 m)"));
+                bob.Until("hud", b => b.Contains("Alice: X (10 m)"));
             }
             // A death in the death void (< 200 m from the game's death position) is ignored.
             int mark = alice.Output.Length;
             alice.Send("move 0 -9850 0", "die");
-            Until(alice, "hud", b => true);
+            alice.Until("hud", b => true);
             Assert.DoesNotContain("You died", alice.Output.Substring(mark));
         }
 
         [Fact]
         public void J13_NameTagMarksPlayersWhoseRadioIsOn()
         {
-            int port = FreePort();
-            using var alice = Player("Alice", port, Data());
-            using var bob = Player("Bob", port, Data());
+            int port = Host.FreePort();
+            using var alice = Host.Join("Alice", port, Data());
+            using var bob = Host.Join("Bob", port, Data());
             int mark = bob.Output.Length;
             bob.Send("look Alice");
             bob.WaitFor("look: Alice" + NL, 10, mark);
@@ -198,8 +158,8 @@ namespace PlayerRadio.Tests
         [Fact]
         public void PeerRules_ProtocolRevHavesAndHolderOrder()
         {
-            int port = FreePort();
-            using var alice = Player("Alice", port, Data(Verbose));
+            int port = Host.FreePort();
+            using var alice = Host.Join("Alice", port, Data(Verbose));
             var x = Song(Path.Combine(alice.Music, "X.wav"), "X");
             var yPath = Path.Combine(Host.NewDataDir(), "Y.wav");   // a song only its peers hold
             Host.Wav(yPath, 3f, 300f);
@@ -234,7 +194,7 @@ namespace PlayerRadio.Tests
                 alice.WaitFor("V027's radio -> 'X' (have it).");
                 alice.WaitFor("V020 (actor 4) runs Player Radio 0.20; this is 0.2.1. Radios only work between 0.2.x versions.");
                 alice.WaitFor("V030 (actor 5) runs Player Radio 0.3.0;");
-                Assert.Contains("V030 has Player Radio 0.3.0 (needs 0.2.x)", Until(alice, "hud", b => b.Contains("online (2 other radios)")));
+                Assert.Contains("V030 has Player Radio 0.3.0 (needs 0.2.x)", alice.Until("hud", b => b.Contains("online (2 other radios)")));
                 v030.LocalPlayer.SetCustomProperties(new Hashtable { { "pr.ver", "0.3.0" }, { "pr.r", State(x, 2, false) } });
 
                 // The same Rev again is skipped; the next Rev is applied.
@@ -264,9 +224,9 @@ namespace PlayerRadio.Tests
         [Fact]
         public void CharactersMapToTheirOwnersAndRadiosDuckByLoudness()
         {
-            int port = FreePort();
-            using var alice = Player("Alice", port, Data(Verbose));
-            using var bob = Player("Bob", port, Data(Verbose));
+            int port = Host.FreePort();
+            using var alice = Host.Join("Alice", port, Data(Verbose));
+            using var bob = Host.Join("Bob", port, Data(Verbose));
             // Spawned before joining: the local actor stands in for the view's missing owner.
             alice.WaitFor("Character spawned: Character_Alice (actor -1, local=True)");
             alice.WaitFor("Character spawned: Character_Bob (actor 2, local=False)");
@@ -281,7 +241,7 @@ namespace PlayerRadio.Tests
             // At 58 m Alice's radio is listed but too quiet (< 0.05) to duck anything.
             alice.Send("move 58 0 0");
             bob.WaitFor("Game music: restoring (no radio audible).");
-            Until(bob, "hud", b => b.Contains("Alice: X (58 m)"));
+            bob.Until("hud", b => b.Contains("Alice: X (58 m)"));
             File.WriteAllText(bob.Cfg, File.ReadAllText(bob.Cfg).Replace("DuckOnlyWhenInRange = false", "DuckOnlyWhenInRange = true"));
             Thread.Sleep(1000);
             mark = bob.Output.Length;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -19,8 +17,6 @@ namespace PlayerRadio.Tests
     public class StreamingTests
     {
         const string Slow = "[Network]\nStreamRateKBps = 16\n";
-
-        static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
 
         /// <summary>A game folder with this config and songs; "~X" puts X in the cache, not the Music folder.</summary>
         static string Data(string cfg, params string[] songs)
@@ -40,28 +36,6 @@ namespace PlayerRadio.Tests
             return data;
         }
 
-        static Host Start(string name, int port, string data)
-        {
-            var h = new Host(data, "--name " + name + " --room R --relay " + port);
-            h.WaitFor("Joined room 'R'", 30);
-            h.WaitFor("My playlist:", 30);
-            return h;
-        }
-
-        /// <summary>Sends cmd until the block it prints satisfies ok (for about 10 s); returns the last block.</summary>
-        static string Until(Host h, string cmd, Func<string, bool> ok)
-        {
-            for (int i = 0; ; i++)
-            {
-                int from = h.Output.Length;
-                h.Send(cmd);
-                h.WaitFor("--- end ---", 10, h.WaitFor("--- " + cmd + " ---", 10, from));
-                var block = Host.Block(h.Output.Substring(from), cmd, 0);
-                if (ok(block) || i == 40) return block;
-                Thread.Sleep(250);
-            }
-        }
-
         static string Hex(byte[] bytes) => Util.Hex(SHA256.HashData(bytes));
         static byte[] Song(Host h, string name) => File.ReadAllBytes(Path.Combine(h.Music, name + ".wav"));
         static byte[] Cached(Host h, byte[] song) => File.ReadAllBytes(Path.Combine(h.Cache, Hex(song) + ".wav"));
@@ -76,18 +50,18 @@ namespace PlayerRadio.Tests
         [Fact]
         public void BobGetsAlicesSongChecksItAndPlaysItInStep()
         {
-            int port = FreePort();
-            using var alice = Start("Alice", port, Data("", "X", "Y"));
-            using var bob = Start("Bob", port, Data(""));
+            int port = Host.FreePort();
+            using var alice = Host.Join("Alice", port, Data("", "X", "Y"));
+            using var bob = Host.Join("Bob", port, Data(""));
             var x = Song(alice, "X");
             string hex = Hex(x), dest = Path.Combine(bob.Cache, hex + ".wav");
             alice.Send("press f5");
             int asked = bob.WaitFor("Requesting 'X' (" + hex[..12] + ") from Alice (actor 1), chunk 0, 128 KB/s (sent=True).");
             alice.WaitFor("Sending 'X' to Bob (actor 2) from chunk 0 at <= 64 KB/s.");
-            Assert.Matches(@"Downloading 'X' \d+% \(\d+ KB/s from Alice\)", Until(bob, "hud", b => b.Contains("Downloading 'X'")));
+            Assert.Matches(@"Downloading 'X' \d+% \(\d+ KB/s from Alice\)", bob.Until("hud", b => b.Contains("Downloading 'X'")));
             Seconds(bob, "X", 1);
             Assert.Contains("SHA-256 verified -> " + dest, bob.Output);
-            Assert.Contains("Got 'X' (Alice's radio)", Until(bob, "hud", b => b.Contains("Got")));
+            Assert.Contains("Got 'X' (Alice's radio)", bob.Until("hud", b => b.Contains("Got")));
             Assert.Equal(x, Cached(bob, x));
             bob.WaitFor("[Alice's radio] loaded '" + hex + ".wav'");
             Thread.Sleep(1000);
@@ -102,11 +76,11 @@ namespace PlayerRadio.Tests
         [Fact]
         public void UploadRateHoldsAgainstTheDefaultRate()
         {
-            int port = FreePort();
+            int port = Host.FreePort();
             // Each has the other's song in the cache, so neither asks for it; no one has a next song.
-            using var alice = Start("Alice", port, Data(Slow, "X", "~Z"));
-            using var carol = Start("Carol", port, Data("", "Z", "~X"));
-            using var bob = Start("Bob", port, Data(""));
+            using var alice = Host.Join("Alice", port, Data(Slow, "X", "~Z"));
+            using var carol = Host.Join("Carol", port, Data("", "Z", "~X"));
+            using var bob = Host.Join("Bob", port, Data(""));
             alice.Send("press f5"); carol.Send("press f5");
             float slow = Seconds(bob, "X", 1), fast = Seconds(bob, "Z", 2);
             Assert.True(slow >= 11f && slow / fast > 2.5f, "X took " + slow + "s at 16 KB/s, Z " + fast + "s at 64");
@@ -115,16 +89,16 @@ namespace PlayerRadio.Tests
         [Fact]
         public void SenderLeavesAndAnotherHolderResumesAtTheFirstMissingChunk()
         {
-            int port = FreePort();
-            using var alice = Start("Alice", port, Data(Slow, "X"));
-            using var carol = Start("Carol", port, Data("", "X"));
-            using var bob = Start("Bob", port, Data(""));
+            int port = Host.FreePort();
+            using var alice = Host.Join("Alice", port, Data(Slow, "X"));
+            using var carol = Host.Join("Carol", port, Data("", "X"));
+            using var bob = Host.Join("Bob", port, Data(""));
             var x = Song(alice, "X");
             string h12 = Hex(x)[..12];
             alice.Send("press f5");
             bob.WaitFor("Requesting 'X' (" + h12 + ") from Alice (actor 1), chunk 0");
             carol.Send("press f5");
-            Until(bob, "hud", b => Regex.IsMatch(b, @"Downloading 'X' [1-9]\d% "));
+            bob.Until("hud", b => Regex.IsMatch(b, @"Downloading 'X' [1-9]\d% "));
             alice.Send("leave");
             bob.WaitFor("Transfer of " + h12 + " from actor 1: sender left; trying another holder.");
             int from = (int)After(bob, "Requesting 'X' (" + h12 + ") from Carol (actor 2), chunk ", @"chunk (\d+), 128 KB/s \(sent=True\)\.");
@@ -137,24 +111,24 @@ namespace PlayerRadio.Tests
         [Fact]
         public void RefusalsAndLimits()
         {
-            int port = FreePort();
-            using var alice = Start("Alice", port, Data("[Network]\nEnableStreaming = false\n", "Big", "X", "Y"));
-            using var carol = Start("Carol", port, Data("", "X", "Y"));   // nobody asks Dave for Y
-            using var bob = Start("Bob", port, Data("[Network]\nEnableStreaming = false\n"));
+            int port = Host.FreePort();
+            using var alice = Host.Join("Alice", port, Data("[Network]\nEnableStreaming = false\n", "Big", "X", "Y"));
+            using var carol = Host.Join("Carol", port, Data("", "X", "Y"));   // nobody asks Dave for Y
+            using var bob = Host.Join("Bob", port, Data("[Network]\nEnableStreaming = false\n"));
             // Dave's cache is over 50 MB already; Y, which will be Alice's next song, is its oldest file.
             var daveData = Data("[Network]\nMaxStreamFileMB = 1\nCacheSizeMB = 50\n", "~Y");
             var cache = Path.Combine(daveData, "BepInEx", "cache", "PlayerRadio");
             var files = Directory.GetFiles(cache).Concat(new[] { 1, 2, 3 }.Select(i => Path.Combine(cache, Hex(Junk((20 << 20) + i)) + ".wav"))).ToArray();
             for (int i = 1; i < 4; i++) File.WriteAllBytes(files[i], Junk((20 << 20) + i));
-            var dave = Start("Dave", port, daveData);
+            var dave = Host.Join("Dave", port, daveData);
             try
             {
                 dave.WaitFor("Music scan done: 0 track(s) in Music folder, 4 in cache.");
                 for (int i = 0; i < 4; i++) File.SetLastAccessTimeUtc(files[i], DateTime.UtcNow.AddMinutes(i - 10));
                 alice.Send("press f5");   // Big
                 dave.WaitFor("Not downloading 'Big': 2.0 MB exceeds MaxStreamFileMB.");
-                Assert.Matches("Alice: Big .* - Download failed, retrying soon", Until(dave, "hud", b => b.Contains("Alice: Big")));
-                Assert.Matches(@"Alice: Big .* - Missing track \(streaming disabled\)", Until(bob, "hud", b => b.Contains("Alice: Big")));
+                Assert.Matches("Alice: Big .* - Download failed, retrying soon", dave.Until("hud", b => b.Contains("Alice: Big")));
+                Assert.Matches(@"Alice: Big .* - Missing track \(streaming disabled\)", bob.Until("hud", b => b.Contains("Alice: Big")));
                 string x = Hex(Song(alice, "X"))[..12];
                 alice.Send("press f7");   // X, next Y
                 alice.WaitFor("Refusing track request " + x + " from actor 4: streaming disabled.");
@@ -232,8 +206,8 @@ namespace PlayerRadio.Tests
         [Fact]
         public void ReceiverChecksWhatItGetsSharesItsRateAndCancelsWhatNobodyPlays()
         {
-            int port = FreePort();
-            using var bob = Start("Bob", port, Data("[Network]\nDownloadRateKBps = 12\n[Debug]\nVerboseLogging = true\n"));
+            int port = Host.FreePort();
+            using var bob = Host.Join("Bob", port, Data("[Network]\nDownloadRateKBps = 12\n[Debug]\nVerboseLogging = true\n"));
             using var pat = new Peer(port, "Pat");
             using var quinn = new Peer(port, "Quinn");
             byte[] good = Wav(3f, 500f), bBytes = Wav(3f, 550f), cBytes = Junk(20 << 20);
@@ -295,8 +269,8 @@ namespace PlayerRadio.Tests
         [Fact]
         public void SenderPacesEachRequestAndRefusesInOrder()
         {
-            int port = FreePort();
-            using var alice = Start("Alice", port, Data("[Network]\nMaxStreamFileMB = 1\n", "X", "Z", "Big"));
+            int port = Host.FreePort();
+            using var alice = Host.Join("Alice", port, Data("[Network]\nMaxStreamFileMB = 1\n", "X", "Z", "Big"));
             var peers = new[] { "P1", "P2", "P3", "P4" }.Select(n => new Peer(port, n)).ToList();
             var (p1, p4) = (peers[0], peers[3]);
             Func<string, byte[]> held = n => SHA256.HashData(Song(alice, n));
