@@ -15,13 +15,8 @@ using Zorro.UI;
 
 namespace Zorro.ControllerSupport
 {
-    public enum InputScheme { KeyboardMouse, Gamepad }
-
-    /// <summary>Placeholder: the keyboard and mouse are always the scheme in use here.</summary>
-    public static class InputHandler
-    {
-        public static InputScheme GetCurrentUsedInputScheme() => InputScheme.KeyboardMouse;
-    }
+    /// <summary>Placeholder: the plug-in only names this namespace.</summary>
+    public static class InputHandler { }
 }
 
 namespace Zorro.UI
@@ -120,7 +115,7 @@ namespace Zorro.Settings
 /// <summary>Sets its TMP label to the English text of <see cref="index"/> when enabled.</summary>
 public class LocalizedText : MonoBehaviour
 {
-    public static readonly Dictionary<string, string> English = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+    static readonly Dictionary<string, string> English = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
     {
         ["RESUME"] = "RESUME", ["SETTINGS"] = "SETTINGS", ["QUIT"] = "QUIT", ["BACK"] = "BACK",
         ["MASTERVOLUME"] = "MASTER VOLUME", ["MUSICVOLUME"] = "MUSIC VOLUME", ["SFXVOLUME"] = "SFX VOLUME",
@@ -128,9 +123,7 @@ public class LocalizedText : MonoBehaviour
 
     public string index;
 
-    void OnEnable() => RefreshText();
-
-    public void RefreshText()
+    void OnEnable()
     {
         var text = GetComponent<TMP_Text>() ?? GetComponentInChildren<TMP_Text>(true);
         if (text != null && !string.IsNullOrEmpty(index))
@@ -138,12 +131,8 @@ public class LocalizedText : MonoBehaviour
     }
 }
 
-public class SettingsHandler
-{
-    readonly List<Setting> _settings = new List<Setting>();
-    public void AddSetting(Setting setting) => _settings.Add(setting);
-    public T GetSetting<T>() where T : Setting => _settings.Find(s => s is T) as T;
-}
+/// <summary>The game's settings store (the plug-in only checks that there is one).</summary>
+public class SettingsHandler { }
 
 public class GameHandler : MonoBehaviour
 {
@@ -164,17 +153,12 @@ public class SettingsUICell : MonoBehaviour
 {
     public TMP_Text m_text;
     public object fadeInSFX;
-    public float fadeDuration = 0.2f;
 
     [NonSerialized] Setting _setting;
     [NonSerialized] Slider _slider;
     [NonSerialized] UnityEngine.Events.UnityAction<float> _onSlider;
     [NonSerialized] Action _onExternal;
     [NonSerialized] float _fadeStart = float.NegativeInfinity;
-
-    /// <summary>0 to 1 while fading in after <see cref="FadeIn"/>, then 1.</summary>
-    public float alpha => fadeDuration <= 0f ? 1f : Mathf.Clamp01((Time.unscaledTime - _fadeStart) / fadeDuration);
-    public Setting setting => _setting;
 
     public void Setup<T>(T setting) where T : Setting
     {
