@@ -18,9 +18,13 @@ namespace PlayerRadio.Tests
         public string Cfg => Path.Combine(Data, "BepInEx", "config", "com.talrivio.playerradio.cfg");
         public string Cache => Path.Combine(Data, "BepInEx", "cache", "PlayerRadio");
 
+        /// <summary>This test run's game folders, removed when the run ends.</summary>
+        static readonly string Root = Path.Combine(Path.GetTempPath(), "pr-tests-" + Environment.ProcessId);
+        static Host() { AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(Root, true); } catch { } }; }
+
         public static string NewDataDir()
         {
-            var d = Path.Combine(Path.GetTempPath(), "pr-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            var d = Path.Combine(Root, Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(d);
             return d;
         }
