@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 
 namespace UnityEngine
@@ -75,9 +74,8 @@ namespace UnityEngine
             foreach (var comp in gameObject.components.ToList())
             {
                 if (!(comp is MonoBehaviour mb) || !mb.isActiveAndEnabled) continue;
-                var m = Engine.Message(comp.GetType(), "OnAudioFilterRead");
-                if (m == null) m = comp.GetType().GetMethod("OnAudioFilterRead", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(float[]), typeof(int) }, null);
-                if (m != null && m.GetParameters().Length == 2) m.Invoke(comp, new object[] { buf, ch });
+                var m = Engine.Message(comp.GetType(), "OnAudioFilterRead", typeof(float[]), typeof(int));
+                if (m != null) m.Invoke(comp, new object[] { buf, ch });
             }
             double sum = 0; foreach (var v in buf) sum += v * v;
             outputLevel = (float)Math.Sqrt(sum / buf.Length);

@@ -375,8 +375,8 @@ namespace UnityEngine
         internal static readonly List<Coroutine> Coroutines = new List<Coroutine>();
         static readonly Dictionary<(Type, string), MethodInfo> _messages = new Dictionary<(Type, string), MethodInfo>();
 
-        /// <summary>Called between Update and LateUpdate by parts of the stand-in that pump work each frame.</summary>
-        public static event Action BeforeFrame, AfterLateUpdate, EndOfFrame;
+        /// <summary>Raised at the start of each frame, for parts of the stand-in that pump work each frame.</summary>
+        public static event Action BeforeFrame;
 
         internal static void Register(GameObject go) { if (!_objects.Contains(go)) _objects.Add(go); }
         internal static IEnumerable<GameObject> AllGameObjects() => _objects.Where(g => !g.destroyed).ToList();
@@ -387,13 +387,14 @@ namespace UnityEngine
             Console.WriteLine("[Error  :     Unity] " + e);
         }
 
-        internal static MethodInfo Message(Type t, string name)
+        /// <summary>The message method (parameterless, or with <paramref name="args"/>) a type answers, cached.</summary>
+        internal static MethodInfo Message(Type t, string name, params Type[] args)
         {
             lock (_messages)
             {
                 if (_messages.TryGetValue((t, name), out var m)) return m;
                 for (var k = t; k != null && m == null; k = k.BaseType)
-                    m = k.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                    m = k.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, args, null);
                 return _messages[(t, name)] = m;
             }
         }
@@ -462,10 +463,8 @@ namespace UnityEngine
             foreach (var c in Coroutines.ToList()) if (!c.Step()) Coroutines.Remove(c);
             foreach (var mb in Live()) if (mb.isActiveAndEnabled && mb.started) Send(mb, "LateUpdate");
             foreach (var s in Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None)) s.Mix(dt);
-            AfterLateUpdate?.Invoke();
             GUI.BeginFrame();
             foreach (var mb in Live()) if (mb.isActiveAndEnabled && mb.started) Send(mb, "OnGUI");
-            EndOfFrame?.Invoke();
             FlushDestroys();
         }
 
