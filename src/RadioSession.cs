@@ -340,7 +340,8 @@ public sealed class RadioSession : MonoBehaviourPunCallbacks, IOnEventCallback
         var st = Mine.State;
         if (st.Current != null)
         {
-            var nextTrack = NextAfter(st.Current.Hex, +1);
+            // With a single track Next stays null, as in Commit.
+            var nextTrack = MyTracks.Count > 1 ? NextAfter(st.Current.Hex, +1) : null;
             // Comparing hashes catches both a removed next track and a newly inserted one between
             // current and next.
             if (nextTrack?.Hex != st.Next?.Hex)
