@@ -189,9 +189,8 @@ namespace PlayerRadio
                     total -= f.Length;
                     string hex = Path.GetFileNameWithoutExtension(f.Name);
                     f.Delete();
-                    // The hex is removed from _byHex even when a Music copy owned that hash. That
-                    // track stays missing until the next scan puts it back.
-                    _byHex.Remove(hex);
+                    // Only a cache entry goes; a Music copy of that hash stays in the library.
+                    if (_byHex.TryGetValue(hex, out var t) && t.IsCache) _byHex.Remove(hex);
                     _index.Remove(f.FullName);
                     Plugin.Log.LogInfo("Cache limit: deleted " + f.Name);
                     Version++;
