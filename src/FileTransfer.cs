@@ -38,7 +38,7 @@ namespace PlayerRadio
         private const byte MsgReq = 1, MsgHdr = 2, MsgChunk = 3, MsgErr = 5, MsgRate = 6;
 
         // Photon event code used for every transfer message.
-        private const byte TransferEvent = 172;
+        private const byte TransferEvent = RadioSession.EvTransfer;
 
         // Concurrent outgoing transfers; more are refused as busy.
         private const int MaxOutgoingJobs = 6;

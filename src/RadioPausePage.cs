@@ -55,7 +55,7 @@ namespace PlayerRadio
         internal static RadioPausePage Create(UIPageHandler handler, PauseMenuMainPage main,
             Button template)
         {
-            var go = new GameObject("PlayerRadio_RadioPage", typeof(RectTransform));
+            var go = new GameObject(RadioPauseMenu.PageName, typeof(RectTransform));
             // Kept inactive while built, so OnEnable does not mark the page as showing before it
             // is transitioned to.
             go.SetActive(false);

@@ -33,7 +33,7 @@ public sealed class RadioSession : MonoBehaviourPunCallbacks, IOnEventCallback
     public const string PropHave    = "pr.have";
     public const string PropVersion = "pr.ver";
     /// <summary>Major.minor of the plugin version; only peers with the same value interoperate.</summary>
-    public static string Protocol => "0.2.1".Substring(0, "0.2.1".LastIndexOf('.'));
+    public static string Protocol => Plugin.Version.Substring(0, Plugin.Version.LastIndexOf('.'));
     public static bool HasMod(Player p) => p?.CustomProperties != null && p.CustomProperties.ContainsKey(PropVersion);
     public static bool IsCompatible(Player p)
     {
@@ -284,7 +284,7 @@ public sealed class RadioSession : MonoBehaviourPunCallbacks, IOnEventCallback
             var set = new HashSet<string>();
             // Only whole 8-byte entries are read; a trailing partial entry is ignored, so a
             // 20-byte value yields two hashes.
-            for (int o = 0; o + 8 <= hb.Length; o += 8) set.Add(Util.Hex(hb.Skip(o).Take(8).ToArray()));
+            for (int o = 0; o + HavePrefixBytes <= hb.Length; o += HavePrefixBytes) set.Add(Util.Hex(hb.Skip(o).Take(HavePrefixBytes).ToArray()));
             _haves[actor] = set;
             Plugin.Verbose($"{p.NickName} can send {set.Count} track(s).");
         }
@@ -498,9 +498,9 @@ public sealed class RadioSession : MonoBehaviourPunCallbacks, IOnEventCallback
         _nextHavePublish = Time.unscaledTime + 3f;
         // At most MaxHaveEntries hashes are sent, each contributing 8 bytes to the packed array.
         var list = Library.AllHashes(MaxHaveEntries);
-        var h = new byte[list.Count * 8];
+        var h = new byte[list.Count * HavePrefixBytes];
         for (int i = 0; i < list.Count; i++)
-            Buffer.BlockCopy(list[i], 0, h, i * 8, 8);
+            Buffer.BlockCopy(list[i], 0, h, i * HavePrefixBytes, HavePrefixBytes);
         PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { { PropHave, h } });
         Plugin.Verbose($"Published {list.Count} sendable track id(s).");
     }
