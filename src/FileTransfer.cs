@@ -496,13 +496,13 @@ namespace PlayerRadio
                 }
 
                 // Offsets are int, so data up to 2 GB fits.
-                int letter = j.Next * ChunkSize;
-                int len = Math.Min(ChunkSize, j.Data.Length - letter);
+                int offset = j.Next * ChunkSize;
+                int len = Math.Min(ChunkSize, j.Data.Length - offset);
                 byte[] msg = new byte[37 + len];
                 msg[0] = MsgChunk;
                 Buffer.BlockCopy(j.Hash, 0, msg, 1, 32);
                 BitConverter.GetBytes(j.Next).CopyTo(msg, 33);
-                Buffer.BlockCopy(j.Data, letter, msg, 37, len);
+                Buffer.BlockCopy(j.Data, offset, msg, 37, len);
                 bool sent = PhotonNetwork.RaiseEvent(TransferEvent, msg, target, BulkSend);
                 if (!sent)
                 {

@@ -301,7 +301,7 @@ namespace PlayerRadio
 
             var ducked = new List<string>();
             var skipped = new List<string>();
-            var byGroup = new Dictionary<MusicDuckFilter, bool>();
+            var byFilter = new Dictionary<MusicDuckFilter, bool>();
             foreach (var c in _cands.Values)
             {
                 if (c.Src == null || c.Filter == null) continue;
@@ -333,11 +333,11 @@ namespace PlayerRadio
 
                 // OR across sources sharing a filter: if any of them is music,
                 // the filter ducks.
-                byGroup.TryGetValue(c.Filter, out var prev);
-                byGroup[c.Filter] = prev || c.Decision == true;
+                byFilter.TryGetValue(c.Filter, out var prev);
+                byFilter[c.Filter] = prev || c.Decision == true;
             }
             // A filter whose sources are all non-music is switched off and passes audio through.
-            foreach (var g in byGroup) g.Key.Active = g.Value;
+            foreach (var g in byFilter) g.Key.Active = g.Value;
 
             if (ducked.Count + skipped.Count > 0)
                 Plugin.Log.LogInfo("Game music ducking in '"

@@ -15,7 +15,7 @@ namespace PlayerRadio
             try
             {
                 // Checked on every call, so toggling the setting takes effect without a restart.
-                if (!Plugin.MarkSourcePlayerName.Value) return;
+                if (!Plugin.MarkRadioCarrierName.Value) return;
                 var session = RadioSession.Instance;
                 if (session != null && session.IsRadioCharacter(__instance.character)) __result += " [Radio]";
             }

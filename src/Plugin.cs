@@ -46,7 +46,7 @@ namespace PlayerRadio
         internal static ConfigEntry<string> MusicFolderOverride;
         internal static ConfigEntry<bool> ShowHud, ShowKeyHints;
         internal static ConfigEntry<bool> ShowNearbyRadios;
-        internal static ConfigEntry<bool> MarkSourcePlayerName;
+        internal static ConfigEntry<bool> MarkRadioCarrierName;
         internal static ConfigEntry<bool> PauseMenuPage, DumpPauseMenu;
         internal static ConfigEntry<string> PauseMenuButtonPosition;
         internal static ConfigEntry<bool> VerboseLogging;
@@ -176,7 +176,7 @@ namespace PlayerRadio
             ShowKeyHints = Config.Bind("UI", "ShowKeyHints", true, "Show hotkey hints in the overlay.");
             ShowNearbyRadios = Config.Bind("UI", "ShowNearbyRadios", true,
                 "List other players' radios playing near you (owner, title, distance) in the overlay.");
-            MarkSourcePlayerName = Config.Bind("UI", "MarkRadioCarrierName", true,
+            MarkRadioCarrierName = Config.Bind("UI", "MarkRadioCarrierName", true,
                 "Append [Radio] to the name shown when looking at a player whose radio is playing.");
             PauseMenuPage = Config.Bind("UI", "PauseMenuPage", true,
                 "Add a RADIO button and page to the pause menu.");

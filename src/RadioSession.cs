@@ -631,12 +631,12 @@ public sealed class RadioSession : MonoBehaviourPunCallbacks, IOnEventCallback
             // Radios silent for more than the given window, or without an emitter, do not duck
             // game sound.
             if (r?.Emitter == null || !r.Sounding(3f)) continue;
-            bool mine_ = r.IsLocal;
-            float vol = mine_ ? Plugin.MyRadioVolume.Value : (OthersMuted ? 0f : Plugin.OtherRadiosVolume.Value);
+            bool isMine = r.IsLocal;
+            float vol = isMine ? Plugin.MyRadioVolume.Value : (OthersMuted ? 0f : Plugin.OtherRadiosVolume.Value);
             if (vol <= 0.01f) continue;
             // Without a listener only my own radio ducks, at full strength.
-            float loud = listener.HasValue ? r.Emitter.LoudnessAt(listener.Value) : (mine_ ? 1f : 0f);
-            if (!mine_)
+            float loud = listener.HasValue ? r.Emitter.LoudnessAt(listener.Value) : (isMine ? 1f : 0f);
+            if (!isMine)
             {
                 if (!r.HasPosition) continue;
                 // In-range mode turns loudness into on/off at 0.45; otherwise quiet radios below
@@ -644,7 +644,7 @@ public sealed class RadioSession : MonoBehaviourPunCallbacks, IOnEventCallback
                 if (Plugin.DuckOnlyWhenInRange.Value) loud = loud >= 0.45f ? 1f : 0f;
                 else if (loud < 0.05f) loud = 0f; // out of earshot: nothing to drown out
             }
-            if (loud > best) { best = loud; why = mine_ ? "your radio" : PlayerName(r.Actor) + "'s radio"; }
+            if (loud > best) { best = loud; why = isMine ? "your radio" : PlayerName(r.Actor) + "'s radio"; }
         }
         return best;
     }
