@@ -181,9 +181,8 @@ internal static class RadioPauseMenu {
       // Only rewire the lower button's "up" if it pointed back at "above". Any other explicit
       // chain is left alone.
       if (n.mode == Navigation.Mode.Explicit && n.selectOnUp == above) {
-        var m = below.navigation;
-        m.selectOnUp = radio;
-        below.navigation = m;
+        n.selectOnUp = radio;
+        below.navigation = n;
       }
     }
   }

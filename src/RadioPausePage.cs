@@ -294,8 +294,7 @@ namespace PlayerRadio
             var row = Row(parent, "PR_" + label.Replace(' ', '_'), 44f);
             // Width force-expand is turned off so the 380 px label keeps its width and the slider
             // takes the rest.
-            var group = row.GetComponent<UnityEngine.UI.LayoutGroup>();
-            ((UnityEngine.UI.HorizontalLayoutGroup)group).childForceExpandWidth = false;
+            row.GetComponent<UnityEngine.UI.HorizontalLayoutGroup>().childForceExpandWidth = false;
 
             var labelText = Text(row, "Label", label, 24f, TMPro.TextAlignmentOptions.Left, 44f, TextColor);
             var lel = labelText.GetComponent<UnityEngine.UI.LayoutElement>();
