@@ -18,13 +18,13 @@ namespace PlayerRadio
         }
     }
 
-    /// <summary>Kill / zombify means this player's radio stops too.</summary>
+    /// <summary>Kill / zombify: this player's radio stays where they fell.</summary>
     [HarmonyPatch(typeof(Character), "RPCA_Die")]
     internal static class Patch_CharacterDie
     {
         /// <summary>
-        /// A prefix, so the radio is stopped while the character's state is still as it was before
-        /// the death runs.
+        /// A prefix, so the radio's position is taken while the character's state is still as it
+        /// was before the death runs.
         /// </summary>
         private static void Prefix(Character __instance)
         {
@@ -34,7 +34,7 @@ namespace PlayerRadio
     }
 
     /// <summary>
-    /// Zombifying is handled like death: the same call stops this player's radio.
+    /// Zombifying is handled like death: the same call leaves this player's radio where they were.
     /// </summary>
     [HarmonyPatch(typeof(Character), "FinishZombifying")]
     internal static class Patch_CharacterZombify
